@@ -9,6 +9,31 @@ using System.Text;
 using System.Windows.Forms;
 
 namespace FenvaVo {
+  static class Program {
+    [STAThread]
+    static void Main() {
+      Application.EnableVisualStyles();
+      Application.SetCompatibleTextRenderingDefault(false);
+      try {
+        Store.Init();
+        AdminAuth.EnsureDefaultAdmin();
+      } catch (Exception ex) {
+        MessageBox.Show("数据文件打开失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        return;
+      }
+      try {
+        string user;
+        using (LoginForm f = new LoginForm()) {
+          if (f.ShowDialog() != DialogResult.OK) return;
+          user = f.UserName;
+        }
+        Application.Run(new MainForm(user));
+      } finally {
+        Store.Close();
+      }
+    }
+  }
+
   /// <summary>
   /// Keeps every table in static lists. The Save methods write whole tables back to the SQLite file
   /// under DataDir.
