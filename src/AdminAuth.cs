@@ -78,6 +78,11 @@ namespace FenvaVo {
       Store.SetSetting(Key("hash", user), HashPassword(salt, answer.Trim().ToLowerInvariant()));
     }
 
+    // A deleted account's question must not pass to a later account of the same name.
+    public static void ClearQuestion(string user) {
+      foreach (string part in new[] { "question", "salt", "hash" }) Store.SetSetting(Key(part, user), "");
+    }
+
     public static bool CheckAnswer(string user, string answer) {
       string hash = Store.GetSetting(Key("hash", user));
       if (hash.Length == 0) return false;

@@ -380,6 +380,7 @@ namespace FenvaVo
             if (err.Length > 0) { MessageBox.Show(err, "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             if (MessageBox.Show("确定删除管理员 " + a.Username + "？", "确认", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             Store.DeleteAdmin(a.Id);
+            AdminAuth.ClearQuestion(a.Username);
             LoadGrid();
         }
     }
