@@ -101,22 +101,30 @@ namespace FenvaVo
         }
     }
 
-    // The login page's local reset: the account's security question, its answer and a new password.
-    internal sealed class LocalResetForm : Form
+    // The fixed dialog frame that the account dialogs share; each opens over its parent.
+    internal abstract class AdminDialog : Form
     {
-        string user;
-        TextBox answerBox, pwdBox, againBox;
-
-        public LocalResetForm(string account)
+        protected AdminDialog(string title, Size size)
         {
-            user = account;
-            Text = "本地密保重置";
-            Size = new Size(430, 290);
+            Text = title;
+            Size = size;
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
             Font = new Font("Microsoft YaHei UI", 9.5f);
+        }
+    }
+
+    // The login page's local reset: the account's security question, its answer and a new password.
+    internal sealed class LocalResetForm : AdminDialog
+    {
+        string user;
+        TextBox answerBox, pwdBox, againBox;
+
+        public LocalResetForm(string account) : base("本地密保重置", new Size(430, 290))
+        {
+            user = account;
 
             Controls.Add(new Label { Text = "账号：" + user, AutoSize = true, Location = new Point(24, 18) });
             Controls.Add(new Label { Text = "密保问题：" + AdminAuth.GetQuestion(user), AutoSize = false, Location = new Point(24, 46), Size = new Size(370, 36) });
@@ -159,19 +167,12 @@ namespace FenvaVo
         }
     }
 
-    internal sealed class PasswordForm : Form
+    internal sealed class PasswordForm : AdminDialog
     {
         TextBox oldBox, newBox, againBox;
 
-        public PasswordForm()
+        public PasswordForm() : base("修改管理员密码", new Size(420, 270))
         {
-            Text = "修改管理员密码";
-            Size = new Size(420, 270);
-            StartPosition = FormStartPosition.CenterParent;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            Font = new Font("Microsoft YaHei UI", 9.5f);
 
             Controls.Add(new Label { Text = "账号：" + AdminAuth.CurrentUser, AutoSize = true, Location = new Point(24, 18) });
             Controls.Add(new Label { Text = "原密码", AutoSize = true, Location = new Point(24, 58) });
@@ -213,19 +214,12 @@ namespace FenvaVo
         }
     }
 
-    internal sealed class SecurityQuestionForm : Form
+    internal sealed class SecurityQuestionForm : AdminDialog
     {
         TextBox questionBox, answerBox;
 
-        public SecurityQuestionForm()
+        public SecurityQuestionForm() : base("设置我的密保问题", new Size(440, 240))
         {
-            Text = "设置我的密保问题";
-            Size = new Size(440, 240);
-            StartPosition = FormStartPosition.CenterParent;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            Font = new Font("Microsoft YaHei UI", 9.5f);
 
             Controls.Add(new Label { Text = "账号：" + AdminAuth.CurrentUser, AutoSize = true, Location = new Point(24, 18) });
             Controls.Add(new Label { Text = "密保问题", AutoSize = true, Location = new Point(24, 58) });
@@ -259,20 +253,13 @@ namespace FenvaVo
         }
     }
 
-    internal sealed class AdminManagerForm : Form
+    internal sealed class AdminManagerForm : AdminDialog
     {
         DataGridView grid;
         TextBox nameBox, pwdBox;
 
-        public AdminManagerForm()
+        public AdminManagerForm() : base("管理员管理", new Size(560, 460))
         {
-            Text = "管理员管理";
-            Size = new Size(560, 460);
-            StartPosition = FormStartPosition.CenterParent;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            Font = new Font("Microsoft YaHei UI", 9.5f);
 
             grid = new DataGridView
             {
