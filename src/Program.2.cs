@@ -252,6 +252,8 @@ namespace FenvaVo
                     }
                 }
             }
+            // Mono ignores Close on a disabled form, so it is enabled first.
+            Enabled = true;
             Close();
             return;
         }
@@ -678,10 +680,11 @@ namespace FenvaVo
             reportSearch.TextChanged += delegate { ApplyReportFilter(); };
             header.Controls.Add(reportSearch);
             // L returns an auto-sized label; AutoSize is turned off so the fixed 850 px width
-            // applies.
+            // applies, with a height that fits the 10 pt font.
             reportSummary = L("", 12, 54, 760);
             reportSummary.AutoSize = false; reportSummary.Width = 850;
             reportSummary.Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold);
+            reportSummary.Height = 26;
             header.Controls.Add(reportSummary);
             lay.Controls.Add(header, 0, 0);
 
@@ -955,6 +958,7 @@ namespace FenvaVo
             // back-dated record still gets a real time and sorts with the others of that day.
             DateTime t = outDate.Value.Date.Add(DateTime.Now.TimeOfDay);
             OutRecord rec = Store.SaveOut(m, outLines, t, outNote.Text.Trim());
+            RefreshItemGrid();
             RefreshItemCombo();
             RefreshRecordGrids();
             ClearOutbound();
@@ -1016,6 +1020,7 @@ namespace FenvaVo
             try
             {
                 Store.DeleteOutRecord(rec);
+                RefreshItemGrid();
                 RefreshItemCombo();
                 RefreshRecordGrids();
                 // Deleting outbound changes report figures, so the shown report is rebuilt.
@@ -1040,6 +1045,7 @@ namespace FenvaVo
             try
             {
                 Store.DeleteInRecord(rec);
+                RefreshItemGrid();
                 RefreshItemCombo();
                 RefreshInGrid();
                 RefreshRecordGrids();
@@ -1085,6 +1091,7 @@ namespace FenvaVo
                 price = pv;
             }
             Store.SaveIn(it, qty, price, inNote.Text.Trim(), inSupplier.Text.Trim());
+            RefreshItemGrid();
             RefreshItemCombo();
             RefreshInGrid();
             RefreshRecordGrids();
@@ -1100,9 +1107,11 @@ namespace FenvaVo
             foreach (Member m in Store.Members.OrderBy(x => x.Id))
                 memberGrid.Rows.Add(new object[] { m.Id, m.Code, m.Name, m.Dept, m.Phone, m.Active ? "启用" : "停用", m.Note });
             // Tags are set after all rows are added. Adding rows raises SelectionChanged while Tag
-            // is still null, and SelectMember returns early on a null Tag.
+            // is still null, which clears selectedMember, so the highlighted row is selected again
+            // once the Tags are set.
             for (int i = 0; i < memberGrid.Rows.Count; i++)
                 memberGrid.Rows[i].Tag = Store.Members.FirstOrDefault(x => x.Id == Convert.ToInt32(memberGrid.Rows[i].Cells[0].Value));
+            SelectMember();
         }
 
         void SelectMember()
@@ -1179,9 +1188,10 @@ namespace FenvaVo
             foreach (Item i in Store.Items.OrderBy(x => x.Id))
                 itemGrid.Rows.Add(new object[] { i.Id, i.Name, i.Barcode, i.Spec, i.Unit, i.Price.HasValue ? i.Price.Value.ToString("0.00") : "", i.Stock, i.Note });
             // Same pattern as the member grid. Each row's Tag is looked up by the Id in column 0,
-            // after the rows exist.
+            // after the rows exist, and then the highlighted row is selected again.
             for (int r = 0; r < itemGrid.Rows.Count; r++)
                 itemGrid.Rows[r].Tag = Store.Items.FirstOrDefault(x => x.Id == Convert.ToInt32(itemGrid.Rows[r].Cells[0].Value));
+            SelectItem();
         }
 
         void SelectItem()

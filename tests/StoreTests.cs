@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -157,6 +158,30 @@ namespace FenvaVo.Tests {
         var tabs = f.Controls[0].Controls.OfType<TabControl>().Single();
         Assert.Equal(7, tabs.TabPages.Count);
       }
+    }
+
+    [Fact]
+    public void ItemGridRefreshSelectsTheHighlightedRowWithItsStock() {
+      TestUtil.Fresh();
+      var pen = Store.AddItem("笔", "", "支", null, 10, "");
+      using (var f = new MainForm("admin")) {
+        f.Show();
+        ((TabControl)Field(f, "mainTabs")).SelectedIndex = 4;
+        Store.SaveIn(pen, 5, null, "", "");
+        Invoke(f, "RefreshItemGrid");
+        var grid = (DataGridView)Field(f, "itemGrid");
+        Assert.Same(pen, grid.SelectedRows[0].Tag);
+        Assert.Same(pen, Field(f, "selectedItem"));
+        Assert.Equal("15", ((TextBox)Field(f, "itStock")).Text);
+      }
+    }
+
+    static object Field(MainForm f, string name) {
+      return typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+    }
+
+    static void Invoke(MainForm f, string name) {
+      typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
     }
   }
 }
