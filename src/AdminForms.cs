@@ -114,6 +114,27 @@ namespace FenvaVo
             MinimizeBox = false;
             Font = new Font("Microsoft YaHei UI", 9.5f);
         }
+
+        // A labelled text box row: the label at x 24, the box at x 110.
+        protected TextBox AddField(string label, int y, int width, bool password)
+        {
+            Controls.Add(new Label { Text = label, AutoSize = true, Location = new Point(24, y + 4) });
+            TextBox box = new TextBox { Location = new Point(110, y), Width = width, UseSystemPasswordChar = password };
+            Controls.Add(box);
+            return box;
+        }
+
+        // The OK button at x 110 with a 取消 button beside it.
+        protected void AddButtons(string okText, int okWidth, int y, Action save)
+        {
+            var ok = new Button { Text = okText, Location = new Point(110, y), Width = okWidth, Height = 32 };
+            ok.Click += (s, e) => save();
+            Controls.Add(ok);
+            var cancel = new Button { Text = "取消", Location = new Point(120 + okWidth, y), Width = 90, Height = 32, DialogResult = DialogResult.Cancel };
+            Controls.Add(cancel);
+            AcceptButton = ok;
+            CancelButton = cancel;
+        }
     }
 
     // The login page's local reset: the account's security question, its answer and a new password.
@@ -128,23 +149,10 @@ namespace FenvaVo
 
             Controls.Add(new Label { Text = "账号：" + user, AutoSize = true, Location = new Point(24, 18) });
             Controls.Add(new Label { Text = "密保问题：" + AdminAuth.GetQuestion(user), AutoSize = false, Location = new Point(24, 46), Size = new Size(370, 36) });
-            Controls.Add(new Label { Text = "答案", AutoSize = true, Location = new Point(24, 92) });
-            answerBox = new TextBox { Location = new Point(110, 88), Width = 280 };
-            Controls.Add(answerBox);
-            Controls.Add(new Label { Text = "新密码", AutoSize = true, Location = new Point(24, 128) });
-            pwdBox = new TextBox { Location = new Point(110, 124), Width = 280, UseSystemPasswordChar = true };
-            Controls.Add(pwdBox);
-            Controls.Add(new Label { Text = "再输一次", AutoSize = true, Location = new Point(24, 164) });
-            againBox = new TextBox { Location = new Point(110, 160), Width = 280, UseSystemPasswordChar = true };
-            Controls.Add(againBox);
-
-            var ok = new Button { Text = "重置密码", Location = new Point(110, 200), Width = 100, Height = 32 };
-            ok.Click += (s, e) => Save();
-            Controls.Add(ok);
-            var cancel = new Button { Text = "取消", Location = new Point(220, 200), Width = 90, Height = 32, DialogResult = DialogResult.Cancel };
-            Controls.Add(cancel);
-            AcceptButton = ok;
-            CancelButton = cancel;
+            answerBox = AddField("答案", 88, 280, false);
+            pwdBox = AddField("新密码", 124, 280, true);
+            againBox = AddField("再输一次", 160, 280, true);
+            AddButtons("重置密码", 100, 200, Save);
         }
 
         // "" when the password was reset, otherwise the message to show.
@@ -175,23 +183,10 @@ namespace FenvaVo
         {
 
             Controls.Add(new Label { Text = "账号：" + AdminAuth.CurrentUser, AutoSize = true, Location = new Point(24, 18) });
-            Controls.Add(new Label { Text = "原密码", AutoSize = true, Location = new Point(24, 58) });
-            oldBox = new TextBox { Location = new Point(110, 54), Width = 270, UseSystemPasswordChar = true };
-            Controls.Add(oldBox);
-            Controls.Add(new Label { Text = "新密码", AutoSize = true, Location = new Point(24, 96) });
-            newBox = new TextBox { Location = new Point(110, 92), Width = 270, UseSystemPasswordChar = true };
-            Controls.Add(newBox);
-            Controls.Add(new Label { Text = "再输一次", AutoSize = true, Location = new Point(24, 134) });
-            againBox = new TextBox { Location = new Point(110, 130), Width = 270, UseSystemPasswordChar = true };
-            Controls.Add(againBox);
-
-            var ok = new Button { Text = "保存", Location = new Point(110, 176), Width = 90, Height = 32 };
-            ok.Click += (s, e) => Save();
-            Controls.Add(ok);
-            var cancel = new Button { Text = "取消", Location = new Point(210, 176), Width = 90, Height = 32, DialogResult = DialogResult.Cancel };
-            Controls.Add(cancel);
-            AcceptButton = ok;
-            CancelButton = cancel;
+            oldBox = AddField("原密码", 54, 270, true);
+            newBox = AddField("新密码", 92, 270, true);
+            againBox = AddField("再输一次", 130, 270, true);
+            AddButtons("保存", 90, 176, Save);
         }
 
         // "" when the password was changed, otherwise the message to show.
@@ -222,21 +217,11 @@ namespace FenvaVo
         {
 
             Controls.Add(new Label { Text = "账号：" + AdminAuth.CurrentUser, AutoSize = true, Location = new Point(24, 18) });
-            Controls.Add(new Label { Text = "密保问题", AutoSize = true, Location = new Point(24, 58) });
-            questionBox = new TextBox { Location = new Point(110, 54), Width = 290, Text = AdminAuth.GetQuestion(AdminAuth.CurrentUser) };
-            Controls.Add(questionBox);
-            Controls.Add(new Label { Text = "答案", AutoSize = true, Location = new Point(24, 96) });
-            answerBox = new TextBox { Location = new Point(110, 92), Width = 290 };
-            Controls.Add(answerBox);
+            questionBox = AddField("密保问题", 54, 290, false);
+            questionBox.Text = AdminAuth.GetQuestion(AdminAuth.CurrentUser);
+            answerBox = AddField("答案", 92, 290, false);
             Controls.Add(new Label { Text = "答案不区分大小写，用于登录页的“本地密保重置”。", AutoSize = true, ForeColor = Color.Gray, Location = new Point(24, 124) });
-
-            var ok = new Button { Text = "保存", Location = new Point(110, 150), Width = 90, Height = 32 };
-            ok.Click += (s, e) => Save();
-            Controls.Add(ok);
-            var cancel = new Button { Text = "取消", Location = new Point(210, 150), Width = 90, Height = 32, DialogResult = DialogResult.Cancel };
-            Controls.Add(cancel);
-            AcceptButton = ok;
-            CancelButton = cancel;
+            AddButtons("保存", 90, 150, Save);
         }
 
         void Save()
