@@ -142,7 +142,7 @@ namespace FenvaVo
         // ---------- V1.0 在线更新 ----------
         private Dictionary<string, object> FetchUpdate()
         {
-            string url = "http://updates.example/update_api.php?software=fenvavo&version=1.0.0";
+            string url = "https://updates.example/update_api.php?software=fenvavo&version=1.0.0";
             System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
             req.Method = "GET";
             // Both the connect/response wait and each read are capped at 12 s (12000 ms).

@@ -14,6 +14,7 @@ namespace FenvaVo
         Button submit, query;
         Timer pollTimer;
         int requestId = 0;
+        string requestUser = "";
 
         public AdminResetRequestForm(string initialUser)
         {
@@ -112,6 +113,7 @@ namespace FenvaVo
                     return;
                 }
                 requestId = result.Id;
+                requestUser = u;
                 query.Enabled = true;
                 status.Text = "申请已提交，编号 " + requestId + "。\r\n" + result.Message + "\r\n正在每 10 秒自动查询一次审核结果。";
                 pollTimer.Start();
@@ -147,9 +149,9 @@ namespace FenvaVo
                     // Stopping first keeps Poll from running again while the result is being
                     // written and shown.
                     if (pollTimer != null) pollTimer.Stop();
-                    // A user name returned by the server wins. Otherwise the box is read again
-                    // here, so edits made after submitting change the account that gets reset.
-                    string targetUser = result.AdminUser.Length > 0 ? result.AdminUser : userBox.Text.Trim();
+                    // A user name returned by the server wins. Otherwise the account that was
+                    // submitted is reset, whatever the box holds now.
+                    string targetUser = result.AdminUser.Length > 0 ? result.AdminUser : requestUser;
                     if (!AdminAuth.ResetPassword(targetUser, result.NewPassword))
                     {
                         // The timer stays stopped and submit stays disabled, so this result is

@@ -71,8 +71,7 @@ namespace FenvaVo {
       }
 
       string dataDir = bundledDir;
-      try { Directory.CreateDirectory(dataDir); }
-      catch { dataDir = docsDir; Directory.CreateDirectory(dataDir); }
+      if (!CanUseDir(dataDir)) { dataDir = docsDir; Directory.CreateDirectory(dataDir); }
       InitAt(dataDir);
     }
 

@@ -3,23 +3,32 @@
 
 The real site cannot be reached, so this server answers in its place. It listens on 127.0.0.1
 and is the program's HTTP proxy (http_proxy=http://127.0.0.1:PORT), so the program's own URLs
-stay as they are. update_api.php offers --latest when it is newer than the asked version;
-license_api.php always refuses licences and keeps password reset requests, which the site
-admin decides on this server's own page (opened directly, not through the proxy):
+stay as they are. The update check comes over HTTPS: a CONNECT through the proxy is answered
+with TLS under tls/updates.example.pem beside this file, a self-signed certificate for
+updates.example that openssl makes at the first start. update_api.php offers --latest when it is
+newer than the asked version; license_api.php always refuses licences and keeps password reset
+requests, which the site admin decides on this server's own page (opened directly, not through
+the proxy):
   http://127.0.0.1:PORT/admin/reset?id=N&decision=approve|reject[&note=...]
-Python 3 standard library only. Stops on Ctrl-C or SIGTERM.
+Python 3 standard library and the openssl command only. Stops on Ctrl-C or SIGTERM.
 """
 import argparse
 import itertools
 import json
+import os
 import secrets
 import signal
+import ssl
+import subprocess
 import sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
 LATEST = "1.1.0"
 PORT = 8765
+TLS_DIR = os.path.join(os.path.dirname(os.path.abspath(__file__)), "tls")
+CERT, KEY = os.path.join(TLS_DIR, "updates.example.pem"), os.path.join(TLS_DIR, "updates.example.key")
+tls = None  # server-side TLS context for CONNECT tunnels
 resets = {}  # id -> request (user, machine, unit, reason, contact, status, password, note)
 next_id = itertools.count(1)
 
@@ -113,6 +122,14 @@ class Handler(BaseHTTPRequestHandler):
 
     do_GET = do_POST = handle_any
 
+    def do_CONNECT(self):
+        # Ends the tunnel here: the requests inside it are answered like the plain ones.
+        self.send_response(200, "Connection established")
+        self.end_headers()
+        self.connection = tls.wrap_socket(self.connection, server_side=True)
+        self.rfile = self.connection.makefile("rb")
+        self.wfile = self.connection.makefile("wb", buffering=0)
+
     def send(self, code, text, ctype):
         data = text.encode("utf-8")
         self.send_response(code)
@@ -125,13 +142,25 @@ class Handler(BaseHTTPRequestHandler):
         pass
 
 
+def make_cert():
+    if not (os.path.exists(CERT) and os.path.exists(KEY)):
+        os.makedirs(TLS_DIR, exist_ok=True)
+        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
+                        "-subj", "/CN=updates.example", "-addext", "subjectAltName=DNS:updates.example",
+                        "-keyout", KEY, "-out", CERT], check=True, capture_output=True)
+    ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    ctx.load_cert_chain(CERT, KEY)
+    return ctx
+
+
 def main():
-    global LATEST, PORT
+    global LATEST, PORT, tls
     ap = argparse.ArgumentParser(description="Stand-in for the maker's website.")
     ap.add_argument("--port", type=int, default=PORT)
     ap.add_argument("--latest", default=LATEST, help="latest version offered by update_api.php")
     a = ap.parse_args()
     LATEST, PORT = a.latest, a.port
+    tls = make_cert()
     server = ThreadingHTTPServer(("127.0.0.1", PORT), Handler)
     server.daemon_threads = True
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))

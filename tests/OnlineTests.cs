@@ -3,18 +3,23 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Xunit;
 
 namespace FenvaVo.Tests {
-  // Runs against stubs/server.py, the stand-in website, used as the HTTP proxy.
+  // Runs against stubs/server.py, the stand-in website, used as the HTTP proxy. Its own
+  // certificate for updates.example is trusted here instead of in Mono's store.
   public class OnlineTests {
     sealed class Site : IDisposable {
       public int Port;
+      public bool CertChecked;
       Process proc;
       IWebProxy old = WebRequest.DefaultWebProxy;
+      RemoteCertificateValidationCallback oldCheck = ServicePointManager.ServerCertificateValidationCallback;
 
       public Site(string latest) {
         TcpListener l = new TcpListener(IPAddress.Loopback, 0);
@@ -29,6 +34,9 @@ namespace FenvaVo.Tests {
           catch (SocketException) { if (i == 100 || proc.HasExited) throw; Thread.Sleep(100); }
         }
         WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + Port);
+        string mine = new X509Certificate(Path.Combine(dir, "stubs", "tls", "updates.example.pem")).GetCertHashString();
+        ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) =>
+          CertChecked = (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) == 0 && cert.GetCertHashString() == mine;
       }
 
       public string Admin(string query) {
@@ -42,6 +50,7 @@ namespace FenvaVo.Tests {
         if (!proc.HasExited) proc.Kill();
         proc.WaitForExit();
         WebRequest.DefaultWebProxy = old;
+        ServicePointManager.ServerCertificateValidationCallback = oldCheck;
       }
     }
 
@@ -86,10 +95,11 @@ namespace FenvaVo.Tests {
       TestUtil.Fresh();
       MethodInfo fetch = typeof(MainForm).GetMethod("FetchUpdate", BindingFlags.NonPublic | BindingFlags.Instance);
       using (MainForm f = new MainForm("admin")) {
-        using (new Site("1.2.0")) {
+        using (Site site = new Site("1.2.0")) {
           Dictionary<string, object> d = (Dictionary<string, object>)fetch.Invoke(f, null);
           Assert.Equal(true, d["has_update"]);
           Assert.Equal("1.2.0", d["version"]);
+          Assert.True(site.CertChecked);
         }
         using (new Site("1.0.0")) {
           Dictionary<string, object> d = (Dictionary<string, object>)fetch.Invoke(f, null);

@@ -161,18 +161,24 @@ namespace FenvaVo.Tests {
     }
 
     [Fact]
-    public void ItemGridRefreshSelectsTheHighlightedRowWithItsStock() {
+    public void ItemSavedAfterInboundKeepsTheNewStock() {
       TestUtil.Fresh();
       var pen = Store.AddItem("笔", "", "支", null, 10, "");
-      using (var f = new MainForm("admin")) {
+      using (var f = new MainForm("admin"))
+      using (var answer = new Timer { Interval = 100 }) {
+        // Closes the message box that each save shows.
+        answer.Tick += delegate { foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x != f).ToList()) d.Close(); };
+        answer.Start();
         f.Show();
         ((TabControl)Field(f, "mainTabs")).SelectedIndex = 4;
-        Store.SaveIn(pen, 5, null, "", "");
-        Invoke(f, "RefreshItemGrid");
+        ((ComboBox)Field(f, "inItem")).Text = "笔";
+        ((NumericUpDown)Field(f, "inQty")).Value = 5;
+        Invoke(f, "SaveInbound");
         var grid = (DataGridView)Field(f, "itemGrid");
         Assert.Same(pen, grid.SelectedRows[0].Tag);
-        Assert.Same(pen, Field(f, "selectedItem"));
         Assert.Equal("15", ((TextBox)Field(f, "itStock")).Text);
+        Invoke(f, "UpdateItem");
+        Assert.Equal(15, pen.Stock);
       }
     }
 
