@@ -473,6 +473,7 @@ namespace FenvaVo
             lay.Controls.Add(inGrid, 0, 1);
 
             RefreshInGrid();
+            RefreshItemCombo();
             return p;
         }
 
@@ -961,6 +962,7 @@ namespace FenvaVo
             RefreshItemGrid();
             RefreshItemCombo();
             RefreshRecordGrids();
+            if (lastReport != null) GenerateReport();
             ClearOutbound();
             MessageBox.Show("出库成功，单号 #" + rec.Id + "，领取人：" + m.Display + "。\r\n库存已扣减，可到“出入库记录”查看。", "保存成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }

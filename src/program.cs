@@ -761,15 +761,16 @@ CREATE INDEX IF NOT EXISTS idx_members_code ON members(code);
     public static Member ResolveMember(string input) {
       string q = input == null ? "" : input.Trim();
       if (q.Length == 0) return null;
-      // Only active members are matched. Two or more exact hits return null straight away, without
-      // trying the prefix search.
-      var hit = Members.Where(m => m.Active && (
+      // Only active members are matched. Two or more exact hits, or an exact hit on a deactivated
+      // member only, return null straight away, without trying the prefix search.
+      var exact = Members.Where(m => (
           m.Display.Equals(q, StringComparison.OrdinalIgnoreCase) ||
           m.Code.Equals(q, StringComparison.OrdinalIgnoreCase) ||
           m.Name.Equals(q, StringComparison.OrdinalIgnoreCase) ||
           m.Phone.Equals(q, StringComparison.OrdinalIgnoreCase))).ToList();
+      var hit = exact.Where(m => m.Active).ToList();
       if (hit.Count == 1) return hit[0];
-      if (hit.Count > 1) return null;
+      if (exact.Count > 0) return null;
       // 退而求其次：按编号/姓名/手机前缀命中
       var part = Members.Where(m => m.Active && (
           (m.Code.Length > 0 && m.Code.StartsWith(q, StringComparison.OrdinalIgnoreCase)) ||
@@ -784,6 +785,8 @@ CREATE INDEX IF NOT EXISTS idx_members_code ON members(code);
     // ===== 货品相关 =====
     public static Item AddItem(string name, string spec, string unit, decimal? price, int stock, string note, string barcode = "") {
       int id = 1; foreach (var i in Items) if (i.Id >= id) id = i.Id + 1;
+      // Ids still named by in records are skipped, so deleting such a record never changes a new item.
+      foreach (var r in Ins) if (r.ItemId >= id) id = r.ItemId + 1;
       var it = new Item { Id = id, Name = name, Spec = spec, Unit = unit,
         Barcode = barcode == null ? "" : barcode.Trim(), Price = price, Stock = stock, Note = note };
       Items.Add(it);

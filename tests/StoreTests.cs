@@ -47,6 +47,12 @@ namespace FenvaVo.Tests {
       Store.DeleteInRecord(rec);
       Assert.Equal(3, it.Stock);
       Assert.Empty(Store.Ins);
+
+      rec = Store.SaveIn(it, 7, null, "", "");
+      Store.DeleteItem(it);
+      var glue = Store.AddItem("胶水", "", "", null, 50, "");
+      Store.DeleteInRecord(rec);
+      Assert.Equal(50, glue.Stock);
     }
 
     [Fact]
@@ -100,6 +106,8 @@ namespace FenvaVo.Tests {
       Assert.Null(Store.ResolveMember("A0"));
       b.Active = false;
       Assert.Same(a, Store.ResolveMember("A0"));
+      b.Active = true; a.Active = false;
+      Assert.Null(Store.ResolveMember("张三"));
 
       var pen = Store.AddItem("笔", "黑", "", null, 0, "", "690001");
       var pen2 = Store.AddItem("笔", "红", "", null, 0, "", "690002");
@@ -165,13 +173,10 @@ namespace FenvaVo.Tests {
       TestUtil.Fresh();
       var pen = Store.AddItem("笔", "", "支", null, 10, "");
       using (var f = new MainForm("admin"))
-      using (var answer = new Timer { Interval = 100 }) {
-        // Closes the message box that each save shows.
-        answer.Tick += delegate { foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x != f).ToList()) d.Close(); };
-        answer.Start();
+      using (AnswerDialogs(f)) {
         f.Show();
         ((TabControl)Field(f, "mainTabs")).SelectedIndex = 4;
-        ((ComboBox)Field(f, "inItem")).Text = "笔";
+        ((ComboBox)Field(f, "inItem")).SelectedItem = pen;
         ((NumericUpDown)Field(f, "inQty")).Value = 5;
         Invoke(f, "SaveInbound");
         var grid = (DataGridView)Field(f, "itemGrid");
@@ -180,6 +185,29 @@ namespace FenvaVo.Tests {
         Invoke(f, "UpdateItem");
         Assert.Equal(15, pen.Stock);
       }
+    }
+
+    [Fact]
+    public void SavedOutboundIsInTheShownReport() {
+      TestUtil.Fresh();
+      var pen = Store.AddItem("笔", "", "支", null, 10, "");
+      Store.AddMember("A01", "张三", "", "", "");
+      using (var f = new MainForm("admin"))
+      using (AnswerDialogs(f)) {
+        f.Show();
+        ((ComboBox)Field(f, "outMember")).Text = "张三";
+        ((List<OutLine>)Field(f, "outLines")).Add(Line(pen, 3, null));
+        Invoke(f, "SaveOutbound");
+        Assert.Equal(3, ((ReportData)Field(f, "lastReport")).TotalQty);
+      }
+    }
+
+    // Closes the message box that each save shows.
+    static Timer AnswerDialogs(MainForm f) {
+      var answer = new Timer { Interval = 100 };
+      answer.Tick += delegate { foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x != f).ToList()) d.Close(); };
+      answer.Start();
+      return answer;
     }
 
     static object Field(MainForm f, string name) {
