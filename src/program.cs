@@ -91,18 +91,18 @@ namespace FenvaVo {
     }
 
     // Copy legacy data (old TSV files / earlier db) to the target dir once.
-    static string FindLegacyDir(string exeDir, string docsDir) {
-      // A folder holding fenvavo.db is preferred, with the exe folder first. Otherwise any
+    static string FindLegacyDir(string bundledDir, string docsDir) {
+      // A folder holding fenvavo.db is preferred, with the bundled folder first. Otherwise any
       // existing folder is used, and an empty string means there is nothing to migrate.
-      if (Directory.Exists(exeDir) && File.Exists(Path.Combine(exeDir, "fenvavo.db"))) return exeDir;
+      if (Directory.Exists(bundledDir) && File.Exists(Path.Combine(bundledDir, "fenvavo.db"))) return bundledDir;
       if (Directory.Exists(docsDir) && File.Exists(Path.Combine(docsDir, "fenvavo.db"))) return docsDir;
-      if (Directory.Exists(exeDir)) return exeDir;
+      if (Directory.Exists(bundledDir)) return bundledDir;
       if (Directory.Exists(docsDir)) return docsDir;
       return "";
     }
 
-    static void MigrateLegacy(string target, string exeDir, string docsDir) {
-      string src = FindLegacyDir(exeDir, docsDir);
+    static void MigrateLegacy(string target, string bundledDir, string docsDir) {
+      string src = FindLegacyDir(bundledDir, docsDir);
       if (string.IsNullOrEmpty(src)) return;
       string fullSrc = Path.GetFullPath(src);
       string fullDst = Path.GetFullPath(target);
