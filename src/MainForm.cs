@@ -95,11 +95,11 @@ namespace FenvaVo
             root.Controls.Add(tabs, 0, 1);
 
             status = new StatusStrip();
-            ToolStripStatusLabel s1 = new ToolStripStatusLabel("数据目录：" + Store.DataDir + "（SQLite）");
-            s1.Spring = true; s1.TextAlign = ContentAlignment.MiddleLeft;
-            ToolStripStatusLabel s2 = new ToolStripStatusLabel("");
+            ToolStripStatusLabel dataDirLabel = new ToolStripStatusLabel("数据目录：" + Store.DataDir + "（SQLite）");
+            dataDirLabel.Spring = true; dataDirLabel.TextAlign = ContentAlignment.MiddleLeft;
+            ToolStripStatusLabel licenseLabel = new ToolStripStatusLabel("");
             // The "lic" name lets RefreshLicenseLabels find this label by key.
-            s2.Name = "lic"; status.Items.Add(s1); status.Items.Add(s2);
+            licenseLabel.Name = "lic"; status.Items.Add(dataDirLabel); status.Items.Add(licenseLabel);
             root.Controls.Add(status, 0, 2);
             // Runs again now that the status strip exists. The earlier call from BuildLicenseTab
             // could not fill it.
