@@ -797,8 +797,7 @@ namespace FenvaVo
             // The current member is remembered by Id before Items.Clear. After the rebuild, the
             // text is restored only if that member still exists and is active. Otherwise the box
             // is emptied.
-            string saved = outMember.Text;
-            Member cur = Store.ResolveMember(saved);
+            Member cur = Store.ResolveMember(outMember.Text);
             int curId = cur == null ? 0 : cur.Id;
             outMember.Items.Clear();
             AutoCompleteStringCollection ac = new AutoCompleteStringCollection();

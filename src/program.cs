@@ -226,7 +226,7 @@ CREATE INDEX IF NOT EXISTS idx_members_code ON members(code);
             Db.BindText(si, 4, c.Length > 3 ? c[3] : "");
             // The barcode is the eighth field. Rows with seven fields get an empty barcode.
             Db.BindText(si, 5, c.Length > 7 ? c[7] : "");
-            Db.BindDouble(si, 6, c.Length > 4 ? Dec(c[4]) : (decimal?)null);
+            Db.BindDouble(si, 6, c.Length > 4 ? Dec(c[4]) : null);
             Db.BindInt(si, 7, c.Length > 5 ? Int(c[5], 0) : 0);
             Db.BindText(si, 8, c.Length > 6 ? c[6] : "");
             Db.Step(si);
@@ -246,7 +246,7 @@ CREATE INDEX IF NOT EXISTS idx_members_code ON members(code);
             Db.BindInt(sin, 3, Int(c[2], 0));
             Db.BindText(sin, 4, c[3]);
             Db.BindInt(sin, 5, c.Length > 4 ? Int(c[4], 0) : 0);
-            Db.BindDouble(sin, 6, c.Length > 5 ? Dec(c[5]) : (decimal?)null);
+            Db.BindDouble(sin, 6, c.Length > 5 ? Dec(c[5]) : null);
             Db.BindText(sin, 7, c.Length > 6 ? c[6] : "");
             Db.BindText(sin, 8, c.Length > 7 ? c[7] : "");
             Db.Step(sin);
@@ -265,7 +265,7 @@ CREATE INDEX IF NOT EXISTS idx_members_code ON members(code);
             Db.BindInt(so, 3, Int(c[2], 0));
             Db.BindText(so, 4, c[3]);
             Db.BindText(so, 5, c.Length > 4 ? c[4] : "");
-            Db.BindDouble(so, 6, c.Length > 5 ? Dec(c[5]) : (decimal?)null);
+            Db.BindDouble(so, 6, c.Length > 5 ? Dec(c[5]) : null);
             Db.Step(so);
           }
         } finally { Db.Finalize(so); }
@@ -283,7 +283,7 @@ CREATE INDEX IF NOT EXISTS idx_members_code ON members(code);
             Db.BindText(sl, 4, c.Length > 3 ? c[3] : "");
             Db.BindText(sl, 5, c.Length > 4 ? c[4] : "");
             Db.BindInt(sl, 6, c.Length > 5 ? Int(c[5], 0) : 0);
-            Db.BindDouble(sl, 7, c.Length > 6 ? Dec(c[6]) : (decimal?)null);
+            Db.BindDouble(sl, 7, c.Length > 6 ? Dec(c[6]) : null);
             Db.Step(sl);
           }
         } finally { Db.Finalize(sl); }
@@ -638,10 +638,9 @@ CREATE INDEX IF NOT EXISTS idx_members_code ON members(code);
         IntPtr sl = Db.Prepare("INSERT INTO out_lines (out_id,item_id,item_name,spec,unit,qty,price) VALUES (?,?,?,?,?,?,?)");
         try {
           foreach (var r in Outs.OrderBy(x => x.Time).ThenBy(x => x.Id)) {
-            int outId = r.Id;
             foreach (var ln in r.Lines) {
               Db.Reset(sl);
-              Db.BindInt(sl, 1, outId);
+              Db.BindInt(sl, 1, r.Id);
               Db.BindInt(sl, 2, ln.ItemId);
               Db.BindText(sl, 3, ln.ItemName);
               Db.BindText(sl, 4, ln.Spec);
@@ -835,7 +834,6 @@ CREATE INDEX IF NOT EXISTS idx_members_code ON members(code);
         // quantities back.
         if (it != null) it.Stock = it.Stock - ln.Qty;  // 按出库数量扣减库存
       }
-      rec.Total = null;
       decimal sum = 0; bool any = false;
       foreach (var ln in rec.Lines) {
         if (ln.Amount != null) { sum += ln.Amount.Value; any = true; }
