@@ -104,7 +104,7 @@ namespace FenvaVo
             // Runs again now that the status strip exists. The earlier call from BuildLicenseTab
             // could not fill it.
             RefreshLicenseLabels();
-            // V1.0：定时检查机器码授权状态（60秒/次），管理员一旦删除授权，本机自动失效
+            // 定时检查机器码授权状态（60秒/次），管理员一旦删除授权，本机自动失效
             licenseTimer = new Timer();
             licenseTimer.Interval = 60000;
             licenseTimer.Tick += delegate { LicenseTimerTick(); };
@@ -139,7 +139,7 @@ namespace FenvaVo
             };
         }
 
-        // ---------- V1.0 在线更新 ----------
+        // ---------- 在线更新 ----------
         private Dictionary<string, object> FetchUpdate()
         {
             string url = "https://updates.example/update_api.php?software=fenvavo&version=1.0.0";
@@ -199,7 +199,7 @@ namespace FenvaVo
             }
         }
 
-        // V1.0：定时检查——授权被删除/过期/试用结束 → 立即锁机
+        // 定时检查——授权被删除/过期/试用结束 → 立即锁机
         private void LicenseTimerTick()
         {
             if (LicenseGuard.ApplyPending()) RefreshLicenseLabels();
@@ -1313,7 +1313,7 @@ namespace FenvaVo
             ApplyReportFilter();
         }
 
-        // V1.0 快速定位：按输入内容实时过滤报表行（不区分大小写，在所有单元格里找）
+        // 快速定位：按输入内容实时过滤报表行（不区分大小写，在所有单元格里找）
         void ApplyReportFilter()
         {
             if (reportSearch == null) return;
